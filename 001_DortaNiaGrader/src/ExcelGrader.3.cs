@@ -225,7 +225,7 @@ public sealed partial class ExcelGrader : IDisposable
         int idx = ColIndex(r.Str("col") ?? "A");
         // Width comes from the first Columns entry whose Min..Max span covers the column. Without
         // such an entry the column has the default width and fails.
-        var col = wp.Worksheet!.GetFirstChild<Columns>()?.Elements<DocumentFormat.OpenXml.Spreadsheet.Column>().FirstOrDefault(c => (int)c.Min! <= idx && (int)c.Max! >= idx);
+        var col = wp.Worksheet!.GetFirstChild<Columns>()?.Elements<DocumentFormat.OpenXml.Spreadsheet.Column>().FirstOrDefault(c => (int)c.Min!.Value <= idx && (int)c.Max!.Value >= idx);
         double? w = col?.Width?.Value;
         if (w == null) return RuleResult.Fail(r.Type, r.Str("expect") ?? r.Str("min"), "mặc định", null);
         // Width and height allow a tolerance of 0.6, so 8.43 meets an expected 8 and 9 does not.
@@ -238,7 +238,7 @@ public sealed partial class ExcelGrader : IDisposable
     {
         var (_, wp) = RequireSheet(r, out var miss)!.Value; if (miss != null) return miss;
         // Row 1 is used when no "row" is given. A row with no explicit height fails as default.
-        var row = wp.Worksheet!.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>().FirstOrDefault(x => (int)x.RowIndex! == r.Int("row").GetValueOrDefault(1));
+        var row = wp.Worksheet!.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>().FirstOrDefault(x => (int)x.RowIndex!.Value == r.Int("row").GetValueOrDefault(1));
         double? h = row?.Height?.Value;
         if (h == null) return RuleResult.Fail(r.Type, r.Str("expect") ?? r.Str("min"), "mặc định", null);
         if (r.Num("expect") is double e && Math.Abs(h.Value - e) > 0.6) return RuleResult.Fail(r.Type, e.ToString(), h.Value.ToString("0.##"), null);

@@ -75,7 +75,7 @@ public sealed partial class ExcelGrader : IDisposable
                 // means ColumnId 0); anything else is looked up as a header name. A name not found
                 // gives -1, which skips this filter.
                 int idx = int.TryParse(col, out var n) ? n - 1 : TableColIndex(wp, f, col);
-                if (idx < 0 || !f.Elements<FilterColumn>().Any(fc => (int)fc.ColumnId! == idx)) continue;
+                if (idx < 0 || !f.Elements<FilterColumn>().Any(fc => (int)fc.ColumnId!.Value == idx)) continue;
             }
             return RuleResult.Ok(r.Type, (string?)f.Reference);
         }
@@ -196,9 +196,7 @@ public sealed partial class ExcelGrader : IDisposable
 
     static bool LabelShown(Drawing.Charts.DataLabels dl, string which) => which switch
     {
-        "showVal" => dl.ShowValue?.Val == true,
-        "showPercent" => dl.ShowPercent?.Val == true,
-        "showCatName" => dl.ShowCategoryName?.Val == true,
+        "showVal" or "showPercent" or "showCatName" => LabelFlag(dl, which),
         _ => false
     };
 

@@ -294,7 +294,7 @@ public sealed partial class ExcelGrader : IDisposable
         var (_, other) = FindSheet(r.Str("as_sheet") ?? r.Str("sheet"))!.Value;
         var refFmt = FormatOf(GetCell(other, r.Str("as") ?? ""));
         foreach (var c in ExpandRange(r.Str("range") ?? r.Str("cell") ?? ""))
-            if (FormatJson(FormatOf(GetCell(wsp, c))) != FormatJson(refFmt))
+            if (StyleKey(FormatOf(GetCell(wsp, c))!) != StyleKey(refFmt!))
                 return RuleResult.Fail(r.Type, $"giống {r.Str("as")}", "khác", c);
         return RuleResult.Ok(r.Type);
     }

@@ -77,7 +77,7 @@ public sealed partial class ExcelGrader : IDisposable
 
     private IEnumerable<Sheet> Sheets => _wb.Workbook.Sheets?.Elements<Sheet>() ?? [];
 
-    private (Sheet, WorksheetPart)? FindSheet(string name)
+    private (Sheet sheet, WorksheetPart sp)? FindSheet(string? name)
     {
         var s = Sheets.FirstOrDefault(x => Eq(x.Name, name));
         var rid = s?.Id?.Value;
@@ -85,7 +85,7 @@ public sealed partial class ExcelGrader : IDisposable
         return _wb.GetPartById(rid) is WorksheetPart wp ? (s!, wp) : null;
     }
 
-    private (Sheet, WorksheetPart)? RequireSheet(Rule r, out RuleResult? fail)
+    private (Sheet sheet, WorksheetPart sp)? RequireSheet(Rule r, out RuleResult? fail)
     {
         var sheet = r.Str("sheet");
         var f = FindSheet(sheet!);
@@ -330,7 +330,7 @@ public sealed partial class ExcelGrader : IDisposable
         return Eq(name, r.Str("name")) ? RuleResult.Ok(r.Type, name) : RuleResult.Fail(r.Type, r.Str("name"), name);
     }
 
-    private IEnumerable<Table> TablesOf(WorksheetPart wp, string? name)
+    private IEnumerable<Table> TablesOf(WorksheetPart wp, string? name = null)
     {
         foreach (var part in wp.TableDefinitionParts)
             if (part.Table is { } t && (name == null || Eq(t.Name, name) || Eq(t.DisplayName, name)))

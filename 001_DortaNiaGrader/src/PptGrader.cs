@@ -885,7 +885,7 @@ public sealed class PptGrader : IDisposable
             foreach (var b in s.Slide.Descendants<D.Blip>())
             {
                 var xml = b.OuterXml;
-                var found = Regex.Matches(xml, @"a14:artistic(\w+)").Select(m => Norm("artistic" + m.Groups[1].Value)).ToList();
+                var found = Regex.Matches(xml, @"a14:artistic(\w+)").Cast<Match>().Select(m => Norm("artistic" + m.Groups[1].Value)).ToList();
                 if (found.Count == 0) continue;
                 // Without "effect", any artistic effect on an image passes.
                 if (string.IsNullOrEmpty(r.Str("effect")) || found.Contains(want))

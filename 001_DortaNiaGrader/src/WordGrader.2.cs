@@ -237,7 +237,7 @@ public sealed partial class WordGrader : IDisposable
         // With no effect named, any a14 artistic effect passes. Otherwise the names are compared
         // after the same normalisation, so letter case in the rule does not matter.
         if (!effects.Any(x => Regex.IsMatch(x, @"a14:artistic(\w+)", RegexOptions.IgnoreCase) &&
-                              (string.IsNullOrEmpty(r.Str("effect")) || Regex.Matches(x, @"a14:artistic(\w+)").Any(m => Norm("artistic" + m.Groups[1].Value) == want))))
+                              (string.IsNullOrEmpty(r.Str("effect")) || Regex.Matches(x, @"a14:artistic(\w+)").Cast<Match>().Any(m => Norm("artistic" + m.Groups[1].Value) == want))))
             return RuleResult.Fail(r.Type, r.Str("effect") ?? "artistic effect", effects.Count == 0 ? "không có ảnh" : "không có hiệu ứng");
         return RuleResult.Ok(r.Type);
     }

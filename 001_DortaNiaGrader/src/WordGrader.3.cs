@@ -58,13 +58,13 @@ public sealed partial class WordGrader : IDisposable
         var any = r.Str("any");
         if (any != null)
         {
-            if (!secs.Any(s => Fp(s) == any)) return RuleResult.Fail(r.Type, any, string.Join(",", secs.Select(Fp)));
+            if (!secs.Any(s => OrientationOf(s) == any)) return RuleResult.Fail(r.Type, any, string.Join(",", secs.Select(OrientationOf)));
             return RuleResult.Ok(r.Type, secs.Count + " section");
         }
         // index is 1-based and defaults to the first section. expect defaults to landscape.
         var idx = (r.Int("index") ?? 1) - 1;
         if (idx < 0 || idx >= secs.Count) return RuleResult.Fail(r.Type, $"section {idx + 1}", secs.Count + " section");
-        var o = Fp(secs[idx]);
+        var o = OrientationOf(secs[idx]);
         if (o != (r.Str("expect") ?? "landscape")) return RuleResult.Fail(r.Type, r.Str("expect"), o);
         return RuleResult.Ok(r.Type, o);
     }
@@ -74,6 +74,8 @@ public sealed partial class WordGrader : IDisposable
         var paras = Paragraphs.ToList();
         var kind = r.Str("kind");
         var bt = r.Str("before_text");
+        // Without "kind" any section break counts; kinds compare loosely, so "next_page" is nextPage.
+        bool Sb(SectionProperties sp) => kind == null || Norm(sp.GetFirstChild<SectionType>()?.Val?.InnerText ?? "nextPage") == Norm(kind);
         if (bt != null)
         {
             var i = paras.FindIndex(x => x.InnerText.Contains(bt, StringComparison.OrdinalIgnoreCase));

@@ -271,8 +271,8 @@ public sealed partial class WordGrader : IDisposable
 
         // Highlight names have no spaces, so "dark blue" is compared as "darkblue".
         if (r.Str("highlight") is string hl &&
-            !Every(x => string.Equals(x.RunProperties?.Highlight?.Val?.InnerText ?? charStyleRp?.Highlight?.Val?.InnerText
-                                      ?? styleRp?.Highlight?.Val?.InnerText, hl.Replace(" ", ""),
+            !Every(x => string.Equals(x.RunProperties?.Highlight?.Val?.InnerText ?? HighlightOf(charStyleRp)
+                                      ?? HighlightOf(styleRp), hl.Replace(" ", ""),
                                       StringComparison.OrdinalIgnoreCase)))
             errs.Add("highlight");
 

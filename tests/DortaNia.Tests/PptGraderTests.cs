@@ -1,0 +1,34 @@
+using DortaNia.Grader;
+using Xunit;
+using static DortaNia.Tests.OfficeFiles;
+
+namespace DortaNia.Tests;
+
+public class PptGraderTests
+{
+    [Fact]
+    public void GradeFile_PowerPoint_PassesTheSlideCountAndFailsAWrongTitle()
+    {
+        var path = Pptx(Shape("Doanh thu 2025", title: true), Shape("Kế hoạch", title: true));
+        var result = GraderCore.GradeFile(path, Tasks("""
+            [ { "id": "3.1", "points": 4, "rules": [ { "type": "slide_count", "expect": 2 } ] },
+              { "id": "3.2", "points": 6, "rules": [ { "type": "slide_title", "slide": 2, "expect": "Tổng kết" } ] } ]
+            """));
+        Assert.Equal([true, false], result.Tasks.Select(t => t.Passed));
+        Assert.Equal("Kế hoạch", result.Tasks[1].Rules[0].Actual);
+        Assert.Equal((4, 10), (result.Earned, result.Max));
+    }
+
+    [Fact]
+    public void SlideRules_ReadRunFormatPicturesAndMissingSlides()
+    {
+        const string picture = """<p:pic><p:nvPicPr><p:cNvPr id="4" name="p" descr="Biểu đồ doanh thu"/><p:cNvPicPr/><p:nvPr/></p:nvPicPr><p:blipFill><a:blip r:embed="rId9"><a:extLst><a:ext uri="{BEBA8EAE-BF5A-486C-A8C5-ECC9F3942E4B}"><a14:imgProps xmlns:a14="http://schemas.microsoft.com/office/drawing/2010/main"><a14:imgLayer><a14:imgEffect><a14:artisticPencilSketch/></a14:imgEffect></a14:imgLayer></a14:imgProps></a:ext></a:extLst></a:blip></p:blipFill><p:spPr/></p:pic>""";
+        var path = Pptx(Shape("Quan trọng", runProps: "b=\"1\" sz=\"2400\"") + picture);
+        Assert.True(Check(path, """{ "type": "text_format", "text": "Quan trọng", "bold": true, "size": 24 }""").Passed);
+        Assert.Equal("sai: italic", Check(path, """{ "type": "text_format", "text": "Quan trọng", "italic": true }""").Actual);
+        Assert.True(Check(path, """{ "type": "artistic_effect", "effect": "pencilSketch" }""").Passed);
+        Assert.False(Check(path, """{ "type": "artistic_effect", "effect": "blur" }""").Passed);
+        Assert.True(Check(path, """{ "type": "alt_text", "contains": "doanh thu" }""").Passed);
+        Assert.Equal("Không có slide này", Check(path, """{ "type": "slide_title", "slide": 3, "contains": "x" }""").Note);
+    }
+}
