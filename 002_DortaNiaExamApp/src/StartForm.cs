@@ -25,7 +25,7 @@ public sealed class StartForm : Form
             Text = "Bình thường ứng dụng tự mở khi bạn bấm \"Bắt đầu thi\" trên dortania.vn.\nNếu trình duyệt không mở được, dán link dortania://… vào ô dưới.",
             Left = 20, Top = 80, Width = 520, Height = 44, ForeColor = Color.DimGray,
         };
-        var link = new TextBox { Left = 20, Top = 130, Width = 520, PlaceholderText = "dortania://exam/…?token=…" };
+        var link = new TextBox { Left = 20, Top = 130, Width = 520 };
         var apiLabel = new Label { Text = "Máy chủ API", Left = 20, Top = 170, AutoSize = true };
         var api = new TextBox { Left = 120, Top = 167, Width = 420, Text = config.ApiBase };
         var go = Ui.Button("Bắt đầu thi ➤", Ui.BarGreen, Color.White, null, 160);
