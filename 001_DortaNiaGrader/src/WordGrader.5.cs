@@ -26,7 +26,7 @@ public sealed partial class WordGrader : IDisposable
     // ---------- helpers ----------
 
     /// <summary>Thân tài liệu cùng mọi header và footer.</summary>
-    private IEnumerable<OpenXmlPartRootElement> AllParts => HeaderFooterRoots(null).Prepend(_main.Document);
+    private IEnumerable<OpenXmlPartRootElement> AllParts => HeaderFooterRoots(null).Prepend(_main.Document!);
 
     /// <summary>Ảnh, biểu đồ, SmartArt… trong thân tài liệu, theo thứ tự xuất hiện.</summary>
     private IEnumerable<W.Drawing> Drawings => Body.Descendants<W.Drawing>();
