@@ -193,17 +193,8 @@ public sealed partial class WordGrader : IDisposable
     {
         var p = FindParagraph(r, out var miss);
         if (p == null) return miss!;
-        // The style's numbering is used only when the paragraph sets none of its own.
-        var np = p.ParagraphProperties?.NumberingProperties ?? StyleById(StyleIdOf(p))?.StyleParagraphProperties?.NumberingProperties;
-        if (np?.NumberingId?.Val?.Value is not int numId) return RuleResult.Fail(r.Type, r.Str("char"), null, "Không phải danh sách");
-        var ilvl = np.NumberingLevelReference?.Val?.Value ?? 0;
-        var numbering = _main.NumberingDefinitionsPart?.Numbering;
-        var num = numbering?.Elements<DocumentFormat.OpenXml.Wordprocessing.NumberingInstance>().FirstOrDefault(n => n.NumberID?.Value == numId);
-        var abs = numbering?.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == num?.AbstractNumId?.Val?.Value);
-        // A level override in the numbering instance takes priority over the abstract definition's
-        // level.
-        var lvl = num?.Elements<LevelOverride>().FirstOrDefault(l => l.LevelIndex?.Value == ilvl)?.Level
-                  ?? abs?.Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == ilvl);
+        var (numId, lvl) = ListLevelOf(p);
+        if (numId == null) return RuleResult.Fail(r.Type, r.Str("char"), null, "Không phải danh sách");
         var text = lvl?.LevelText?.Val?.Value ?? "";
         var font = lvl?.NumberingSymbolRunProperties?.RunFonts?.Ascii?.Value ?? lvl?.NumberingSymbolRunProperties?.RunFonts?.HighAnsi?.Value;
         var ch = r.Str("char") ?? "";
@@ -215,6 +206,23 @@ public sealed partial class WordGrader : IDisposable
         var fontOk = wantFont == null || string.Equals(font, wantFont, StringComparison.OrdinalIgnoreCase);
         if (!(charOk && fontOk)) return RuleResult.Fail(r.Type, $"{r.Str("char")} {r.Str("font")}", text + " (" + font + ")");
         return RuleResult.Ok(r.Type, text + " (" + font + ")");
+    }
+
+    /// <summary>The paragraph's numId and the level definition that Word draws it with.</summary>
+    private (int? numId, Level? lvl) ListLevelOf(Paragraph p)
+    {
+        // The style's numbering is used only when the paragraph sets none of its own.
+        var np = p.ParagraphProperties?.NumberingProperties ?? StyleById(StyleIdOf(p))?.StyleParagraphProperties?.NumberingProperties;
+        if (np?.NumberingId?.Val?.Value is not int numId) return (null, null);
+        var ilvl = np.NumberingLevelReference?.Val?.Value ?? 0;
+        var numbering = _main.NumberingDefinitionsPart?.Numbering;
+        var num = numbering?.Elements<DocumentFormat.OpenXml.Wordprocessing.NumberingInstance>().FirstOrDefault(n => n.NumberID?.Value == numId);
+        var abs = numbering?.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == num?.AbstractNumId?.Val?.Value);
+        // A level override in the numbering instance takes priority over the abstract definition's
+        // level.
+        var lvl = num?.Elements<LevelOverride>().FirstOrDefault(l => l.LevelIndex?.Value == ilvl)?.Level
+                  ?? abs?.Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == ilvl);
+        return (numId, lvl);
     }
 
     private RuleResult ParagraphKeepNext(Rule r)

@@ -99,11 +99,7 @@ public sealed partial class WordGrader : IDisposable
         if (p == null) return miss!;
         // The level's numFmt decides: "bullet", or any numbering format counted as "number"; the
         // rule may also name the format itself, such as "lowerLetter".
-        var numbering = _main.NumberingDefinitionsPart?.Numbering;
-        var num = numbering?.Elements<W.NumberingInstance>().FirstOrDefault(n => n.NumberID?.Value == NumberingIdOf(p));
-        var abs = numbering?.Elements<W.AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == num?.AbstractNumId?.Val?.Value);
-        int ilvl = p.ParagraphProperties?.NumberingProperties?.NumberingLevelReference?.Val?.Value ?? 0;
-        string fmt = abs?.Elements<W.Level>().FirstOrDefault(l => l.LevelIndex?.Value == ilvl)?.NumberingFormat?.Val?.InnerText ?? "none";
+        string fmt = ListLevelOf(p).lvl?.NumberingFormat?.Val?.InnerText ?? "none";
         string kind = r.Str("kind") ?? "bullet";
         string actual = fmt is "none" or "bullet" ? fmt : "number";
         return Norm(kind) == Norm(actual) || Norm(kind) == Norm(fmt) ? RuleResult.Ok(r.Type, fmt) : RuleResult.Fail(r.Type, kind, fmt);

@@ -58,16 +58,26 @@ public class WordGraderTests
     [Fact]
     public void ListType_ReadsTheLevelFormat()
     {
-        var path = Docx(P("Táo", "<w:numPr><w:ilvl w:val=\"0\"/><w:numId w:val=\"1\"/></w:numPr>") + P("Bước một", "<w:numPr><w:ilvl w:val=\"0\"/><w:numId w:val=\"2\"/></w:numPr>") + P("Thường"),
-            main => main.AddNewPart<NumberingDefinitionsPart>().Numbering = new DocumentFormat.OpenXml.Wordprocessing.Numbering(Root("w:numbering", """
-                <w:abstractNum w:abstractNumId="0"><w:lvl w:ilvl="0"><w:numFmt w:val="bullet"/><w:lvlText w:val="•"/></w:lvl></w:abstractNum>
-                <w:abstractNum w:abstractNumId="1"><w:lvl w:ilvl="0"><w:numFmt w:val="decimal"/><w:lvlText w:val="%1."/></w:lvl></w:abstractNum>
-                <w:num w:numId="1"><w:abstractNumId w:val="0"/></w:num><w:num w:numId="2"><w:abstractNumId w:val="1"/></w:num>
-                """)));
+        var path = Docx(P("Táo", "<w:numPr><w:ilvl w:val=\"0\"/><w:numId w:val=\"1\"/></w:numPr>") + P("Bước một", "<w:numPr><w:ilvl w:val=\"0\"/><w:numId w:val=\"2\"/></w:numPr>") + P("Thường")
+            + P("Mục kiểu", "<w:pStyle w:val=\"ListBullet\"/>") + P("Số kiểu", "<w:pStyle w:val=\"ListNumber\"/>"), main =>
+            {
+                main.AddNewPart<NumberingDefinitionsPart>().Numbering = new DocumentFormat.OpenXml.Wordprocessing.Numbering(Root("w:numbering", """
+                    <w:abstractNum w:abstractNumId="0"><w:lvl w:ilvl="0"><w:numFmt w:val="bullet"/><w:lvlText w:val="•"/></w:lvl></w:abstractNum>
+                    <w:abstractNum w:abstractNumId="1"><w:lvl w:ilvl="0"><w:numFmt w:val="decimal"/><w:lvlText w:val="%1."/></w:lvl></w:abstractNum>
+                    <w:num w:numId="1"><w:abstractNumId w:val="0"/></w:num><w:num w:numId="2"><w:abstractNumId w:val="1"/></w:num>
+                    """));
+                main.AddNewPart<StyleDefinitionsPart>().Styles = new DocumentFormat.OpenXml.Wordprocessing.Styles(Root("w:styles", """
+                    <w:style w:type="paragraph" w:styleId="ListBullet"><w:name w:val="List Bullet"/><w:pPr><w:numPr><w:numId w:val="1"/></w:numPr></w:pPr></w:style>
+                    <w:style w:type="paragraph" w:styleId="ListNumber"><w:name w:val="List Number"/><w:pPr><w:numPr><w:numId w:val="2"/></w:numPr></w:pPr></w:style>
+                    """));
+            });
         Assert.True(Check(path, """{ "type": "list_type", "text": "Táo", "kind": "bullet" }""").Passed);
         Assert.True(Check(path, """{ "type": "list_type", "text": "Bước", "kind": "number" }""").Passed);
         Assert.True(Check(path, """{ "type": "list_type", "text": "Bước", "kind": "decimal" }""").Passed);
         Assert.Equal("none", Check(path, """{ "type": "list_type", "text": "Thường" }""").Actual);
+        // Numbering that comes from the paragraph's style, as List Bullet and List Number save it.
+        Assert.True(Check(path, """{ "type": "list_type", "text": "Mục kiểu", "kind": "bullet" }""").Passed);
+        Assert.True(Check(path, """{ "type": "list_type", "text": "Số kiểu", "kind": "number" }""").Passed);
     }
 
     [Fact]
