@@ -170,11 +170,10 @@ public sealed partial class WordGrader : IDisposable
 
     private RuleResult ListSameNumbering(Rule r)
     {
-        int? Num(Paragraph p) => p.ParagraphProperties?.NumberingProperties?.NumberingId?.Val?.Value;
         var a = Paragraphs.FirstOrDefault(p => Has(p.InnerText, r.Str("text_a")));
         var b = Paragraphs.FirstOrDefault(p => Has(p.InnerText, r.Str("text_b")));
         if (a == null || b == null) return RuleResult.Fail(r.Type, null, null, "Không tìm thấy đoạn");
-        var na = Num(a); var nb = Num(b);
+        var na = NumberingIdOf(a); var nb = NumberingIdOf(b);
         if (na == null || nb == null) return RuleResult.Fail(r.Type, "cùng danh sách", "không phải danh sách");
         var numbering = _main.NumberingDefinitionsPart?.Numbering;
         // Word cho phép để nguyên numId khi tách đoạn, đánh số tiếp; chỉ khi numId
