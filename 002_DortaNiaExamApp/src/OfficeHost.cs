@@ -197,8 +197,9 @@ public sealed class OfficeHost : IDisposable
     private void Configure()
     {
         try { _app!.Visible = true; } catch { }
-        // Word expects a numeric alert level here, while the other apps take a boolean.
-        try { if (_kind == OfficeKind.Word) _app!.DisplayAlerts = 0; else _app!.DisplayAlerts = false; } catch { }
+        // Word and PowerPoint expect a numeric alert level here (wdAlertsNone 0, ppAlertsNone 1),
+        // while Excel takes a boolean.
+        try { if (_kind == OfficeKind.Word) _app!.DisplayAlerts = 0; else if (_kind == OfficeKind.PowerPoint) _app!.DisplayAlerts = 1; else _app!.DisplayAlerts = false; } catch { }
         if (_kind == OfficeKind.Excel) { try { _app!.UserControl = true; } catch { } }
         try { OfficeVersion = _kind!.Name + " " + (string)_app!.Version + (_kind == OfficeKind.Excel ? " build " + _app.Build.ToString() : ""); }
         catch { OfficeVersion = _kind!.Name; }
@@ -260,7 +261,8 @@ public sealed class OfficeHost : IDisposable
     }
 
     /// <summary>
-    /// The path is captured before CloseDoc clears it.
+    /// The path is captured before CloseDoc clears it. A failed save throws and leaves the document
+    /// open in Office.
     /// </summary>
     public string? SaveAndClose() { var savedPath = _openPath; CloseDoc(true); return savedPath; }
     public void CloseWithoutSaving() => CloseDoc(false);
@@ -268,9 +270,15 @@ public sealed class OfficeHost : IDisposable
     private void CloseDoc(bool save)
     {
         if (_docObj == null) return;
+        // A save that fails while the document is still open in Office (read-only or locked file,
+        // full disk) is thrown with the document kept and held, so the learner's work is neither
+        // closed away nor graded as if it had been saved. A document the learner already closed
+        // has nothing left to save.
+        try { if (save) Retry(() => _docObj.Save()); }
+        catch (Exception ex) when (DocStillOpen()) { throw new InvalidOperationException("Không lưu được file bài làm: " + ex.Message, ex); }
+        catch (Exception ex) { AppInfo.Log($"Lưu tài liệu lỗi: {ex.Message}"); }
         try
         {
-            if (save) Retry(() => _docObj.Save());
             Retry(() =>
             {
                 // Word takes -1 to save changes and 0 to discard. PowerPoint has no save flag on
@@ -283,6 +291,8 @@ public sealed class OfficeHost : IDisposable
         catch (Exception ex) { AppInfo.Log($"Đóng tài liệu lỗi: {ex.Message}"); }
         finally { Release(ref _docObj); _openPath = null; }
     }
+
+    private bool DocStillOpen() { try { _ = _docObj!.FullName; return true; } catch { return false; } }
 
     /// <summary>Đưa cửa sổ Office vào vùng màn hình được giao: đặt qua COM (đơn vị điểm) rồi qua MoveWindow.</summary>
     public void Fit(Rectangle area, bool activate = false)

@@ -62,7 +62,7 @@ internal static class Program
         }
         else if (Protocol.Parse(link) is { } launch)
         {
-            api = new ApiClient(launch.ApiBase ?? config.ApiBase, launch.Token);
+            api = new ApiClient(launch.ApiOr(config.ApiBase), launch.Token);
             attemptUuid = launch.AttemptUuid;
         }
         else

@@ -7,7 +7,16 @@ namespace DortaNia.ExamApp;
 /// </summary>
 public static class Protocol
 {
-    public sealed record Launch(string AttemptUuid, string Token, string? ApiBase);
+    public sealed record Launch(string AttemptUuid, string Token, string? ApiBase)
+    {
+        /// <summary>
+        /// Máy chủ thi cho link: api= chỉ được dùng khi cùng gốc (scheme, host, port) với máy chủ đã
+        /// cấu hình, để một trang web lạ không đưa app sang máy chủ của nó và mở file của nó.
+        /// </summary>
+        public string ApiOr(string trusted)
+            => ApiBase is { } api && Uri.TryCreate(api, UriKind.Absolute, out var link) && Uri.TryCreate(trusted, UriKind.Absolute, out var own)
+               && Uri.Compare(link, own, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0 ? api : trusted;
+    }
 
     public static string ExePath => Environment.ProcessPath ?? Application.ExecutablePath;
 

@@ -40,7 +40,7 @@ public sealed class StartForm : Form
             }
             config.ApiBase = api.Text.Trim();
             config.Save();
-            Api = new ApiClient(launch.ApiBase ?? config.ApiBase, launch.Token);
+            Api = new ApiClient(launch.ApiOr(config.ApiBase), launch.Token);
             AttemptUuid = launch.AttemptUuid;
             DialogResult = DialogResult.OK;
         };
@@ -74,7 +74,7 @@ public sealed class StartForm : Form
             SingleInstance.BringToFront(this);
             if (Protocol.Parse(msg) is { } launch)
             {
-                Api = new ApiClient(launch.ApiBase ?? config.ApiBase, launch.Token);
+                Api = new ApiClient(launch.ApiOr(config.ApiBase), launch.Token);
                 AttemptUuid = launch.AttemptUuid;
                 DialogResult = DialogResult.OK;
             }

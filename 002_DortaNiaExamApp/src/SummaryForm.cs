@@ -126,6 +126,9 @@ public sealed class SummaryForm : Form
                 item.SubItems[3].ForeColor = Ui.Danger;
                 item.SubItems[3].Font = Ui.Bold;
                 if (submitted) { item.ForeColor = Color.Gray; }
+                // The item's own colours reach only the first column, so each column takes the
+                // stripe, and the grey of a submitted project.
+                foreach (ListViewItem.ListViewSubItem sub in item.SubItems) { sub.BackColor = item.BackColor; if (submitted) sub.ForeColor = item.ForeColor; }
                 _list.Items.Add(item);
             }
         }

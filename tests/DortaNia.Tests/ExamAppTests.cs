@@ -22,6 +22,8 @@ public class ExamAppTests
         var launch = Protocol.Parse("dortania://exam/a1b2?token=secret&api=http://127.0.0.1:5080/api");
         Assert.Equal(new Protocol.Launch("a1b2", "secret", "http://127.0.0.1:5080/api"), launch);
         Assert.Null(Protocol.Parse("dortania://exam/a1b2?token=secret")!.ApiBase);
+        Assert.Equal("http://127.0.0.1:5080/api", launch!.ApiOr("http://127.0.0.1:5080/"));
+        Assert.Equal("https://dortania.vn/api", launch.ApiOr("https://dortania.vn/api"));
         Assert.Null(Protocol.Parse("dortania://exam/a1b2"));
         Assert.Null(Protocol.Parse("dortania://result/a1b2?token=secret"));
         Assert.Null(Protocol.Parse("https://exam/a1b2?token=secret"));
