@@ -147,9 +147,12 @@ public sealed partial class ExcelGrader : IDisposable {
                 return RuleResult.Ok(r.Type, $"{type}@{refs}");
             }
         }
-        // Icon Sets đôi khi được lưu trong x14 (conditionalFormatting extLst)
+        // Icon Sets đôi khi được lưu trong x14 (conditionalFormatting extLst); vùng của nó là xm:sqref
+        // của x14:conditionalFormatting bao ngoài, cũng phải trùm range yêu cầu.
         if (Eq(kind, "iconSet") && wp.Worksheet.Descendants<DocumentFormat.OpenXml.Office2010.Excel.ConditionalFormattingRule>()
-            .Any(x => Eq(x.Type?.InnerText, "iconSet") && (r.Str("icon_set") == null || Eq(x.GetFirstChild<DocumentFormat.OpenXml.Office2010.Excel.IconSet>()?.IconSetTypes?.InnerText, r.Str("icon_set"))))) return RuleResult.Ok(r.Type, "iconSet (x14)");
+            .Any(x => Eq(x.Type?.InnerText, "iconSet")
+                && (range == null || RangeCovers(x.Parent?.GetFirstChild<DocumentFormat.OpenXml.Office.Excel.ReferenceSequence>()?.Text ?? "", range))
+                && (r.Str("icon_set") == null || Eq(x.GetFirstChild<DocumentFormat.OpenXml.Office2010.Excel.IconSet>()?.IconSetTypes?.InnerText, r.Str("icon_set"))))) return RuleResult.Ok(r.Type, "iconSet (x14)");
         return RuleResult.Fail(r.Type, kind + " trên " + range, string.Join("; ", found));
     }
 

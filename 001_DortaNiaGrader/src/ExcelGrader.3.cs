@@ -110,7 +110,8 @@ public sealed partial class ExcelGrader : IDisposable
     {
         var (_, wp) = RequireSheet(r, out var miss)!.Value; if (miss != null) return miss;
         var c = ChartAt(wp, r); if (c == null) return RuleResult.Fail(r.Type, "biểu đồ", null, "Không có biểu đồ");
-        var title = c.ChartSpace!.Descendants<DocumentFormat.OpenXml.Drawing.Charts.Title>().FirstOrDefault();
+        // Only the chart's own c:chart/c:title; an axis title is no chart title.
+        var title = c.ChartSpace!.GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.Chart>()?.Title;
         string text = string.Concat(title?.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(t => t.Text) ?? Enumerable.Empty<string>());
         // When the title has no literal text runs, its text may come from a cell reference such as
         // 'Sheet 1'!$B$2. That cell is looked up and its text used instead.

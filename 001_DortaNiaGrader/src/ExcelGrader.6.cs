@@ -132,6 +132,7 @@ public sealed partial class ExcelGrader : IDisposable
         // to 9 and the columns come from the columns argument instead.
         int r1 = SplitRef(parts[0]).row, r2 = SplitRef(parts[^1]).row;
         var rows = new List<List<IComparable>>();
+        var rowNumbers = new List<int>();    // số hàng thật của từng mục, vì hàng trống bị bỏ qua
         for (int row = r1; row <= r2; row++)
         {
             // Each row turns into a key tuple in the order of the columns list, so the first entry
@@ -141,6 +142,7 @@ public sealed partial class ExcelGrader : IDisposable
             // takes part in the check.
             if (vals.All(v => v is string s && s.Length == 0)) continue; // hàng trống
             rows.Add(vals);
+            rowNumbers.Add(row);
         }
         for (int i = 1; i < rows.Count; i++)
         {
@@ -150,15 +152,20 @@ public sealed partial class ExcelGrader : IDisposable
                 // loop falls through to the next key. If all keys are equal, the pair counts as
                 // ordered. For example, ("x",2) followed by ("x",1) passes when the second key is
                 // desc.
-                int cmp = Comparer<object>.Default.Compare(rows[i - 1][k], rows[i][k]);
+                // As Excel sorts, a number comes before text (after it when descending), and a
+                // blank key comes last either way; a number and a string are never compared
+                // directly.
+                IComparable a = rows[i - 1][k], b = rows[i][k];
+                int cmp = a.GetType() == b.GetType() ? Comparer<object>.Default.Compare(a, b) : a is double ? -1 : 1;
                 if (keys[k].desc) cmp = -cmp;
+                if ((a is "") != (b is "")) cmp = a is "" ? 1 : -1;
                 // A strictly smaller key settles this pair, so later keys must not be checked;
                 // otherwise ("a",9),("b",1) would fail on the second key.
                 if (cmp < 0) break;          // cặp này đúng thứ — kiểm cặp kế tiếp
                 if (cmp > 0)                 // vi phạm
                     return RuleResult.Fail(r.Type,
                         $"sắp xếp theo {string.Join(" rồi ", keys.Select(x => x.col + (x.desc ? "↓" : "↑")))}",
-                        $"sai tại hàng {r1 + i}");
+                        $"sai tại hàng {rowNumbers[i]}");
             }
         }
         return RuleResult.Ok(r.Type);
@@ -291,7 +298,9 @@ public sealed partial class ExcelGrader : IDisposable
         var (_, wsp) = found!.Value;
         // The reference cell comes from as_sheet, or from the rule's own sheet when as_sheet is
         // not given.
-        var (_, other) = FindSheet(r.Str("as_sheet") ?? r.Str("sheet"))!.Value;
+        if (FindSheet(r.Str("as_sheet") ?? r.Str("sheet")) is not { } asSheet)
+            return RuleResult.Fail(r.Type, r.Str("as_sheet"), null, "Không có sheet");
+        var (_, other) = asSheet;
         var refFmt = FormatOf(GetCell(other, r.Str("as") ?? ""));
         foreach (var c in ExpandRange(r.Str("range") ?? r.Str("cell") ?? ""))
             if (StyleKey(FormatOf(GetCell(wsp, c))!) != StyleKey(refFmt!))

@@ -24,11 +24,15 @@ public sealed partial class ExcelGrader : IDisposable
     {
         _ownedStream = ownsStream ? stream : null;
         // The document is opened read-only. The stream is disposed by Dispose only when this class
-        // opened it from a path.
-        _doc = SpreadsheetDocument.Open(stream, false);
-        _wb = _doc.WorkbookPart ?? throw new InvalidDataException("Không có WorkbookPart");
-        _sst = _wb.SharedStringTablePart?.SharedStringTable
-            ?.Elements<SharedStringItem>().Select(s => s.InnerText).ToArray() ?? Array.Empty<string>();
+        // opened it from a path, or here when the file cannot be read as a workbook.
+        try
+        {
+            _doc = SpreadsheetDocument.Open(stream, false);
+            _wb = _doc.WorkbookPart ?? throw new InvalidDataException("Không có WorkbookPart");
+            _sst = _wb.SharedStringTablePart?.SharedStringTable
+                ?.Elements<SharedStringItem>().Select(s => s.InnerText).ToArray() ?? Array.Empty<string>();
+        }
+        catch { _ownedStream?.Dispose(); throw; }
     }
 
     public void Dispose() { _doc.Dispose(); _ownedStream?.Dispose(); }
@@ -222,9 +226,11 @@ public sealed partial class ExcelGrader : IDisposable
 
     private static string Category(string code)
     {
-        var c = code.ToLowerInvariant();
-        // The order matters. A currency code can hold 'd' or 'y' in a locale tag, and "h:mm AM/PM"
-        // holds 'm', so the percent and currency tests run before date, and date runs before time.
+        // A locale tag such as [$-409] names no currency, and an AM/PM marker is no date part, so
+        // both are dropped first: "[$-409]m/d/yyyy" is a date and "h:mm AM/PM" a time.
+        var c = Regex.Replace(code.ToLowerInvariant(), @"\[\$-[^\]]*\]|\s*(am/pm|a/p)", "");
+        // The order matters. A currency tag such as [$€-407] can hold 'd' or 'y', so the percent
+        // and currency tests run before date, and date runs before time.
         if (c.Contains('%')) return "percent";
         if (c.Contains('$') || c.Contains('₫') || c.Contains("[$")) return "currency";
         // A date needs a d/m/y run followed by a separator, or "yy". A plain "mm:ss" has no such

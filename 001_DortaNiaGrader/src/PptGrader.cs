@@ -35,14 +35,18 @@ public sealed class PptGrader : IDisposable
         // created the stream.
         _ownedStream = owns ? stream : null;
         // The false argument opens the package read-only, so grading never writes back to the
-        // student's file.
-        _doc = DocumentFormat.OpenXml.Packaging.PresentationDocument.Open(stream, false);
-        _pres = _doc.PresentationPart ?? throw new InvalidDataException("Không có PresentationPart");
-        // A slide id whose relationship does not resolve to a SlidePart is dropped. The list then
-        // holds only real slides, and every rule sees the same numbering.
-        _slides = (_pres.Presentation.SlideIdList?.Elements<SlideId>() ?? Enumerable.Empty<SlideId>())
-            .Select(id => _pres.GetPartById(id.RelationshipId!) as DocumentFormat.OpenXml.Packaging.SlidePart)
-            .Where(s => s != null).Select(s => s!).ToList();
+        // student's file. A file that cannot be read as a presentation releases the stream.
+        try
+        {
+            _doc = DocumentFormat.OpenXml.Packaging.PresentationDocument.Open(stream, false);
+            _pres = _doc.PresentationPart ?? throw new InvalidDataException("Không có PresentationPart");
+            // A slide id whose relationship does not resolve to a SlidePart is dropped. The list
+            // then holds only real slides, and every rule sees the same numbering.
+            _slides = (_pres.Presentation.SlideIdList?.Elements<SlideId>() ?? Enumerable.Empty<SlideId>())
+                .Select(id => _pres.GetPartById(id.RelationshipId!) as DocumentFormat.OpenXml.Packaging.SlidePart)
+                .Where(s => s != null).Select(s => s!).ToList();
+        }
+        catch { _ownedStream?.Dispose(); throw; }
     }
 
     /// <summary>
@@ -181,7 +185,7 @@ public sealed class PptGrader : IDisposable
         // For one named slide the result must match exactly. Across all slides it is enough that
         // any one slide matches.
         var ok = r.Int("slide") is not null ? actual[0] == want : actual.Any(h => h == want);
-        return ok ? RuleResult.Ok(r.Type, null) : RuleResult.Fail(r.Type, want ? "ẩn" : "hiện", actual[0] ? "ẩn" : "hiện");
+        return ok ? RuleResult.Ok(r.Type, null) : RuleResult.Fail(r.Type, want ? "ẩn" : "hiện", actual.FirstOrDefault() ? "ẩn" : "hiện");
     }
     RuleResult SlideTitle(Rule r)
     {
@@ -191,9 +195,9 @@ public sealed class PptGrader : IDisposable
         // does a substring match. If neither is given, the empty fragment never matches and the
         // rule fails.
         if (r.Str("expect") is string exact)
-            return titles.Any(x => string.Equals(x.Trim(), exact.Trim(), System.StringComparison.OrdinalIgnoreCase)) ? RuleResult.Ok(r.Type, titles[0]) : RuleResult.Fail(r.Type, exact, titles[0]);
+            return titles.Any(x => string.Equals(x.Trim(), exact.Trim(), System.StringComparison.OrdinalIgnoreCase)) ? RuleResult.Ok(r.Type, titles[0]) : RuleResult.Fail(r.Type, exact, titles.FirstOrDefault());
         var frag = r.Str("contains") ?? "";
-        return titles.Any(x => Has(x, frag)) ? RuleResult.Ok(r.Type, titles[0]) : RuleResult.Fail(r.Type, frag, titles[0]);
+        return titles.Any(x => Has(x, frag)) ? RuleResult.Ok(r.Type, titles[0]) : RuleResult.Fail(r.Type, frag, titles.FirstOrDefault());
     }
     RuleResult SlideTransition(Rule r)
     {
@@ -228,10 +232,10 @@ public sealed class PptGrader : IDisposable
         ["appear"] = 1, ["flyin"] = 2, ["blinds"] = 3, ["box"] = 4,
         ["checkerboard"] = 5, ["circle"] = 6, ["diamond"] = 8, ["dissolve"] = 9,
         ["fade"] = 10, ["crawlin"] = 7, ["flashonce"] = 11,
-        ["peekin"] = 13, ["plus"] = 14, ["randombars"] = 15,
-        ["spiral"] = 16, ["split"] = 17, ["stretch"] = 18, ["strips"] = 19,
-        ["swivel"] = 20, ["wedge"] = 21, ["wheel"] = 22, ["wipe"] = 23,
-        ["zoom"] = 24, ["float"] = 42, ["floatin"] = 42,
+        ["peekin"] = 12, ["plus"] = 13, ["randombars"] = 14,
+        ["spiral"] = 15, ["split"] = 16, ["stretch"] = 17, ["strips"] = 18,
+        ["swivel"] = 19, ["wedge"] = 20, ["wheel"] = 21, ["wipe"] = 22,
+        ["zoom"] = 23, ["float"] = 42, ["floatin"] = 42,
         ["bounce"] = 26, ["grow"] = 55, ["growturn"] = 55, ["shape"] = 4,
     };
 
@@ -423,8 +427,9 @@ public sealed class PptGrader : IDisposable
             {
                 // A link with a relationship id resolves through the hyperlink relationships
                 // first, then through an internal part such as a linked slide. A link without an
-                // id falls back to its action string.
-                var target = h.Id != null ? (s.HyperlinkRelationships.FirstOrDefault(x => x.Id == h.Id!.Value)?.Uri?.ToString() ?? s.GetPartById(h.Id!.Value)?.Uri?.ToString() ?? "") : (h.Action?.Value ?? "");
+                // id, or with the empty one that action links such as "next slide" carry, falls
+                // back to its action string.
+                var target = !string.IsNullOrEmpty(h.Id?.Value) ? (s.HyperlinkRelationships.FirstOrDefault(x => x.Id == h.Id!.Value)?.Uri?.ToString() ?? s.GetPartById(h.Id!.Value)?.Uri?.ToString() ?? "") : (h.Action?.Value ?? "");
                 // The link text is taken from the enclosing run, or from the whole shape when the
                 // link is on the shape.
                 var text = h.Ancestors<D.Run>().FirstOrDefault()?.InnerText ?? h.Ancestors<P.Shape>().FirstOrDefault()?.InnerText ?? "";

@@ -167,8 +167,9 @@ public sealed partial class WordGrader : IDisposable
     private RuleResult WordCount(Rule r)
     {
         // Words are maximal runs of non-whitespace in the body text, so punctuation that stands
-        // apart from a word counts as a word.
-        int n = Regex.Matches(Body.InnerText, @"\S+").Count;
+        // apart from a word counts as a word. Each paragraph starts with a space, so the last word
+        // of one paragraph and the first of the next are not merged into one.
+        int n = Regex.Matches(string.Concat(Body.Descendants().Select(e => e is Paragraph ? " " : e is DocumentFormat.OpenXml.OpenXmlLeafTextElement t ? t.Text : "")), @"\S+").Count;
         if (r.Int("min") is { } min && n < min) return RuleResult.Fail(r.Type, "≥" + min, n.ToString());
         if (r.Int("max") is { } max && n > max) return RuleResult.Fail(r.Type, "≤" + max, n.ToString());
         return RuleResult.Ok(r.Type, n.ToString());

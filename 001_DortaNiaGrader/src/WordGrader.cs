@@ -28,8 +28,13 @@ public sealed partial class WordGrader : IDisposable
     WordGrader(Stream stream, bool owns)
     {
         _ownedStream = owns ? stream : null;
-        _doc = WordprocessingDocument.Open(stream, false);
-        _main = _doc.MainDocumentPart ?? throw new InvalidDataException("Không có MainDocumentPart");
+        // A file that cannot be read as a document releases the stream this class opened.
+        try
+        {
+            _doc = WordprocessingDocument.Open(stream, false);
+            _main = _doc.MainDocumentPart ?? throw new InvalidDataException("Không có MainDocumentPart");
+        }
+        catch { _ownedStream?.Dispose(); throw; }
     }
 
     public void Dispose()
@@ -194,12 +199,15 @@ public sealed partial class WordGrader : IDisposable
             errs.Add($"line={sp?.Line?.Value ?? "auto"} rule={sp?.LineRule?.InnerText ?? "auto"}");
 
         // Single/multiple spacing is stored as lineRule=auto with line = n*240, so 360 means 1.5
-        // lines; when no spacing is set, the check assumes single spacing (1.0).
+        // lines; when no spacing is set, the check assumes single spacing (1.0). An exact or
+        // at-least line is in twentieths of a point, not lines, so it never passes.
         if (r.Num("line_spacing") is double ls)
         {
             // dòng nhiều lần: giá trị lưu là lineRule=auto, line = n*240
             double got = sp?.Line?.Value is string v ? int.Parse(v) / 240.0 : 1.0;
-            if (Math.Abs(got - ls) > 0.05)
+            if (sp?.LineRule is { } rule && rule.Value != LineSpacingRuleValues.Auto)
+                errs.Add($"line={sp.Line?.Value ?? "auto"} rule={rule.InnerText}");
+            else if (Math.Abs(got - ls) > 0.05)
                 errs.Add($"line={got:0.##}");
         }
 

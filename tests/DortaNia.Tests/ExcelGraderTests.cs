@@ -8,9 +8,10 @@ namespace DortaNia.Tests;
 public class ExcelGraderTests
 {
     const string Styles = """
+        <x:numFmts count="1"><x:numFmt numFmtId="164" formatCode="[$-409]m/d/yyyy"/></x:numFmts>
         <x:fonts count="1"><x:font/></x:fonts><x:fills count="1"><x:fill/></x:fills>
         <x:borders count="2"><x:border/><x:border><x:left style="thin"/><x:right style="thin"/><x:top style="thin"/><x:bottom style="thin"/></x:border></x:borders>
-        <x:cellXfs count="3"><x:xf/><x:xf borderId="1"/><x:xf borderId="1" numFmtId="10"/></x:cellXfs>
+        <x:cellXfs count="5"><x:xf/><x:xf borderId="1"/><x:xf borderId="1" numFmtId="10"/><x:xf numFmtId="18"/><x:xf numFmtId="164"/></x:cellXfs>
         """;
 
     const string Chart = """<c:chart><c:plotArea><c:barChart><c:barDir val="col"/><c:ser><c:idx val="0"/><c:order val="0"/><c:dLbls><c:showVal val="1"/><c:showPercent val="0"/></c:dLbls></c:ser></c:barChart></c:plotArea></c:chart>""";
@@ -29,26 +30,35 @@ public class ExcelGraderTests
     {
         var path = Xlsx("""
             <x:sheetPr><x:tabColor rgb="FFFF0000"/></x:sheetPr>
-            <x:sheetData><x:row r="1"><x:c r="A1"><x:f>SUMIF(B1:B9,"x",C1:C9)</x:f></x:c><x:c r="B1"><x:f>SUM(C1:C9)</x:f></x:c></x:row></x:sheetData>
+            <x:sheetData><x:row r="1"><x:c r="A1"><x:f>SUMIF(B1:B9,"x",C1:C9)</x:f></x:c><x:c r="B1"><x:f>SUM(C1:C9)</x:f></x:c></x:row>
+              <x:row r="2"><x:c r="D2"><x:v>5</x:v></x:c></x:row><x:row r="3"><x:c r="D3"><x:v>40</x:v></x:c></x:row><x:row r="5"><x:c r="D5" t="inlineStr"><x:is><x:t>n/a</x:t></x:is></x:c></x:row></x:sheetData>
             <x:pageSetup orientation="landscape"/>
+            <x:extLst><x:ext uri="{78C0D931-6437-407d-A8EE-F0AAD8C3A5C2}" xmlns:x14="http://schemas.microsoft.com/office/spreadsheetml/2009/9/main" xmlns:xm="http://schemas.microsoft.com/office/excel/2006/main">
+              <x14:conditionalFormattings><x14:conditionalFormatting><x14:cfRule type="iconSet" priority="1" id="{00000000-0000-0000-0000-000000000001}"><x14:iconSet iconSet="3Triangles"/></x14:cfRule><xm:sqref>D2:D5</xm:sqref></x14:conditionalFormatting></x14:conditionalFormattings></x:ext></x:extLst>
             """);
         Assert.True(Check(path, """{ "type": "tab_color", "sheet": "Data", "color": "FF0000" }""").Passed);
         Assert.True(Check(path, """{ "type": "page_setup", "sheet": "Data", "orientation": "landscape" }""").Passed);
         Assert.True(Check(path, """{ "type": "formula_contains", "sheet": "Data", "contains": "SUM", "min": 2 }""").Passed);
         Assert.Equal("1", Check(path, """{ "type": "formula_contains", "sheet": "Data", "contains": "SUMIF", "min": 2 }""").Actual);
         Assert.Equal("Không có sheet", Check(path, """{ "type": "tab_color", "sheet": "Khác" }""").Note);
+        Assert.True(Check(path, """{ "type": "conditional_formatting", "sheet": "Data", "kind": "iconSet", "range": "D2:D5", "icon_set": "3Triangles" }""").Passed);
+        Assert.False(Check(path, """{ "type": "conditional_formatting", "sheet": "Data", "kind": "iconSet", "range": "A2:A5" }""").Passed);
+        Assert.True(Check(path, """{ "type": "sorted", "sheet": "Data", "range": "D2:D6", "columns": [ { "col": "D" } ] }""").Passed);
     }
 
     [Fact]
     public void CellBorder_AndCellStyleSame_ReadTheStylesheet()
     {
-        var path = Xlsx([("Data", """<x:sheetData><x:row r="1"><x:c r="A1" s="1"/><x:c r="B1" s="1"/><x:c r="C1" s="2"/><x:c r="D1"/></x:row></x:sheetData>""")], Styles);
+        var path = Xlsx([("Data", """<x:sheetData><x:row r="1"><x:c r="A1" s="1"/><x:c r="B1" s="1"/><x:c r="C1" s="2"/><x:c r="D1"/><x:c r="E1" s="3"/><x:c r="F1" s="4"/></x:row></x:sheetData>""")], Styles);
         Assert.True(Check(path, """{ "type": "cell_border", "sheet": "Data", "range": "A1:C1", "style": "thin" }""").Passed);
         Assert.True(Check(path, """{ "type": "cell_border", "sheet": "Data", "range": "A1:B1", "sides": "outline" }""").Passed);
         Assert.False(Check(path, """{ "type": "cell_border", "sheet": "Data", "range": "A1:D1", "sides": "bottom" }""").Passed);
         Assert.False(Check(path, """{ "type": "cell_border", "sheet": "Data", "cell": "A1", "style": "thick" }""").Passed);
         Assert.True(Check(path, """{ "type": "cell_style_same", "sheet": "Data", "cell": "B1", "as": "A1" }""").Passed);
         Assert.False(Check(path, """{ "type": "cell_style_same", "sheet": "Data", "cell": "C1", "as": "A1" }""").Passed);
+        Assert.Equal("Không có sheet", Check(path, """{ "type": "cell_style_same", "sheet": "Data", "cell": "B1", "as": "A1", "as_sheet": "Khác" }""").Note);
+        Assert.True(Check(path, """{ "type": "number_format", "sheet": "Data", "cell": "E1", "category": "time" }""").Passed);
+        Assert.True(Check(path, """{ "type": "number_format", "sheet": "Data", "cell": "F1", "category": "date" }""").Passed);
     }
 
     [Fact]

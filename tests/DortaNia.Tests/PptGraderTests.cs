@@ -31,4 +31,16 @@ public class PptGraderTests
         Assert.True(Check(path, """{ "type": "alt_text", "contains": "doanh thu" }""").Passed);
         Assert.Equal("Không có slide này", Check(path, """{ "type": "slide_title", "slide": 3, "contains": "x" }""").Note);
     }
+
+    [Fact]
+    public void ActionLinksAndAnimations_ReadTheirActionAndPresetId()
+    {
+        const string next = """<p:sp><p:nvSpPr><p:cNvPr id="5" name="n"><a:hlinkClick r:id="" action="ppaction://hlinkshowjump?jump=nextslide"/></p:cNvPr><p:cNvSpPr/><p:nvPr/></p:nvSpPr><p:spPr/><p:txBody><a:bodyPr/><a:p><a:r><a:t>Tiếp</a:t></a:r></a:p></p:txBody></p:sp>""";
+        var path = Pptx(Shape("Mở đầu") + next);
+        using (var doc = DocumentFormat.OpenXml.Packaging.PresentationDocument.Open(path, true))
+            doc.PresentationPart!.SlideParts.First().Slide!.Append(new DocumentFormat.OpenXml.Presentation.Timing(Root("p:timing", """<p:tnLst><p:par><p:cTn id="1" presetID="22" presetClass="entr"/></p:par></p:tnLst>""")));
+        Assert.True(Check(path, """{ "type": "hyperlink_exists", "text": "Tiếp", "target": "nextslide" }""").Passed);
+        Assert.True(Check(path, """{ "type": "animation_exists", "effect": "Wipe" }""").Passed);
+        Assert.False(Check(path, """{ "type": "animation_exists", "effect": "Zoom" }""").Passed);
+    }
 }

@@ -145,6 +145,7 @@ public class WordGraderTests
         Assert.False(Check(path, """{ "type": "track_changes", "expect": false }""").Passed);
         Assert.True(Check(path, """{ "type": "hyphenation" }""").Passed);
         Assert.False(Check(path, """{ "type": "word_count", "min": 5 }""").Passed);
+        Assert.Equal("4", Check(Docx(P("Một hai") + P("ba bốn")), """{ "type": "word_count" }""").Actual);
         Assert.Equal("Rule chưa hỗ trợ", Check(path, """{ "type": "no_such_rule" }""").Note);
     }
 
